@@ -352,7 +352,7 @@ namespace MelnoLor
                     Directory.CreateDirectory(dir);
                     foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
                     {
-                        string rel = f.Substring(src.Length).TrimStart('\\');
+                        string rel = f.Substring(src.Length).TrimStart('\\', '/');
                         string to = Path.Combine(dir, rel);
                         Directory.CreateDirectory(Path.GetDirectoryName(to));
                         File.Copy(f, to, true);

@@ -119,15 +119,14 @@ public class CheckerTests
         Assert.StartsWith("Content Manager is needed to join.", Ui.NextBox());
 
         // Only the exe is known: it starts with the link.
-        var cm = Pc.Write("#!/bin/sh\necho \"$@\" > \"$HOME/cm-args\"\n", "CM", "Content Manager.exe");
-        Process.Start("chmod", "+x \"" + cm + "\"").WaitForExit();
+        var cm = Pc.Cm("CM", "Content Manager.exe");
         State.Set("cm_path", cm);
         Ui.Click(f, "Check again");
         Ui.Wait(() => Ui.Run(() => Row(f, "cm").Result.Badge) == "OPEN IT");
         Ui.Click(f, "JOIN ANYWAY");
         Ui.NextBox();
         Ui.Wait(() => File.Exists(Pc.Path("cm-args")));
-        Assert.Equal("acmanager://race/online/join?ip=127.0.0.2&httpPort=9000\n", File.ReadAllText(Pc.Path("cm-args")));
+        Assert.Equal("acmanager://race/online/join?ip=127.0.0.2&httpPort=9000", File.ReadAllText(Pc.Path("cm-args")));
 
         // The acmanager:// handler is registered: the link goes to it.
         Pc.Reg(@"Software\Classes\acmanager\shell\open\command", "", "\"" + cm + "\" \"%1\"");

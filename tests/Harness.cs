@@ -195,6 +195,18 @@ static class Pc
         procs.Clear();
     }
 
+    /// <summary>Builds a managed "Content Manager" at path: version 1.2.3.4, it writes its arguments to HOME/cm-args.</summary>
+    public static string Cm(params string[] parts)
+    {
+        var exe = Write("", parts);
+        var r = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+            new System.CodeDom.Compiler.CompilerParameters { OutputAssembly = exe, GenerateExecutable = true },
+            "[assembly: System.Reflection.AssemblyFileVersion(\"1.2.3.4\")] class P { static void Main(string[] a) { " +
+            "System.IO.File.WriteAllText(System.Environment.GetEnvironmentVariable(\"HOME\") + \"/cm-args\", string.Join(\" \", a)); } }");
+        if (r.Errors.HasErrors) throw new Exception(r.Errors[0].ErrorText);
+        return exe;
+    }
+
     /// <summary>Runs every check in order, as MainForm does.</summary>
     public static Dictionary<string, CheckResult> Check(Config cfg = null)
     {
