@@ -27,7 +27,8 @@ namespace MelnoLor
             Icon = check.Icon;
             BackColor = Theme.Bg;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = check.ClientSize;
+            var wa = Screen.PrimaryScreen.WorkingArea;
+            ClientSize = new System.Drawing.Size(check.ClientSize.Width, Math.Min(check.ClientSize.Height, wa.Height * 9 / 10));
             check.Dock = DockStyle.Fill;
             check.ChecksDone += ShowState;
             Controls.Add(check);
