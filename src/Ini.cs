@@ -89,7 +89,7 @@ namespace MelnoLor
                 foreach (var kv in s.Keys) sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
                 sb.Append("\r\n");
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             // The previous file is copied beside it first, replacing the last copy. A failed copy
             // does not stop the write.
             if (File.Exists(path)) try { File.Copy(path, path + ".welsavex-backup", true); } catch { }

@@ -68,7 +68,7 @@ namespace MelnoLor
             fBtn = new Font("Segoe UI Semibold", 12.5f * k, GraphicsUnit.Pixel);
             fBtnBig = new Font(fam, 16f * k, FontStyle.Italic, GraphicsUnit.Pixel);
 
-            try { using (var s = typeof(MainForm).Assembly.GetManifestResourceStream("logo.png")) logo = Image.FromStream(s); } catch { }
+            try { logo = Image.FromStream(typeof(MainForm).Assembly.GetManifestResourceStream("logo.png")); } catch { }   // the stream stays open for the image's lifetime
 
             header = new DBPanel { Dock = DockStyle.Top, Height = S(112), BackColor = Theme.Bg };
             header.Paint += PaintHeader;
@@ -459,9 +459,9 @@ namespace MelnoLor
                 g.DrawImage(logo, new Rectangle(left, S(22), S(64), S(64)));
                 left += S(80);
             }
-            TextRenderer.DrawText(g, Embedded ? "Setup check" : "SETUP CHECK",
-                Embedded ? new Font("Segoe UI", fTitle.Size, FontStyle.Bold, GraphicsUnit.Pixel) : fTitle,
-                new Point(left - S(3), S(24)), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            using (var fEmbedded = Embedded ? new Font("Segoe UI", fTitle.Size, FontStyle.Bold, GraphicsUnit.Pixel) : null)
+                TextRenderer.DrawText(g, Embedded ? "Setup check" : "SETUP CHECK", fEmbedded ?? fTitle,
+                    new Point(left - S(3), S(24)), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, "Everything you need before you hit the street.", fSub,
                 new Point(left, S(60)), Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 

@@ -23,6 +23,7 @@ namespace MelnoLor
         private string ipcAppId, lastSent;
         private Thread thread;
         private volatile bool stop;
+        private readonly object gate = new object();   // a tick and Stop never use the connection at once
         /// <summary>
         /// Written by the poller thread and read from other threads, hence volatile.
         /// </summary>
@@ -44,8 +45,11 @@ namespace MelnoLor
         public void Stop()
         {
             stop = true;
-            try { if (ipc != null && ipc.Connected) ipc.SetActivity(null); } catch { }   // clear on a clean exit
-            ipc?.Dispose();
+            lock (gate)   // waits for a tick under way; none starts after it
+            {
+                try { if (ipc != null && ipc.Connected) ipc.SetActivity(null); } catch { }   // clear on a clean exit
+                ipc?.Dispose();
+            }
         }
 
         /// <summary>
@@ -60,7 +64,7 @@ namespace MelnoLor
                 var before = Now; var bk = Current?.Key;
                 // A failure drops the pipe and forgets what was sent, so the next tick reconnects
                 // and resends.
-                try { Tick(); } catch { ipc?.Dispose(); lastSent = null; }
+                lock (gate) { if (stop) break; try { Tick(); } catch { ipc?.Dispose(); lastSent = null; } }
                 // Fires only when the state or session key changed. Handler exceptions are
                 // swallowed so they cannot end the loop.
                 if (before != Now || bk != Current?.Key) { try { Changed?.Invoke(); } catch { } }

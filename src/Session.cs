@@ -51,6 +51,7 @@ namespace MelnoLor
                 }
             }
             catch { }
+            ac.Dispose();
 
             var ini = ReadIni(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Assetto Corsa", "cfg", "race.ini"));

@@ -241,11 +241,12 @@ namespace MelnoLor {
         /// <summary>
         /// Takes the first run of up to four dot-separated numbers, so "0.3.0-preview634" becomes
         /// "0.3.0". A lone number gets ".0" because Version needs two parts ("v3" becomes "3.0"),
-        /// and no digits at all gives "0.0".
+        /// and no digits at all gives null, which doesn't parse.
         /// </summary>
         static string Clean(string v) {
             Match m = Regex.Match(v ?? "", @"\d+(\.\d+){0,3}");
-            string s = m.Success ? m.Value : "0";
+            if (!m.Success) return null;
+            string s = m.Value;
             return s.Contains(".") ? s : s + ".0";
         }
     }

@@ -90,7 +90,7 @@ public class ConfigTests
         Assert.True(Sys.VersionLess("0.3.0-preview634", "0.3.1"));
         Assert.True(Sys.VersionLess("v3", "3.58"));
         Assert.False(Sys.VersionLess("3.10", "3.9"));
-        Assert.True(Sys.VersionLess("none", "1.0"));
+        Assert.False(Sys.VersionLess("none", "1.0"));
         Assert.False(Sys.VersionLess("99999999999", "1.0"));
     }
 }
