@@ -53,21 +53,21 @@ namespace MelnoLor {
         }
 
         // ---- Registry ----
-        static RegistryKey Open(RegistryHive hive, RegistryView view, string key) {
+        static RegistryKey OpenKey(RegistryHive hive, RegistryView view, string key) {
             // Opened read-only. Null stands for both a missing key and a failed open.
             try { return RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key); } catch { return null; }
         }
         public static string RegStr(RegistryHive hive, string key, string name, RegistryView view = RegistryView.Default) {
-            using (RegistryKey k = Open(hive, view, key)) { object v = k == null ? null : k.GetValue(name); return v == null ? null : Convert.ToString(v); }
+            using (RegistryKey k = OpenKey(hive, view, key)) { object v = k == null ? null : k.GetValue(name); return v == null ? null : Convert.ToString(v); }
         }
         /// <summary>
         /// Returns 0 for a missing key or value or a non-integer, so 0 also means "not set".
         /// </summary>
         public static int RegInt(RegistryHive hive, string key, string name) {
-            using (RegistryKey k = Open(hive, RegistryView.Default, key)) { try { return Convert.ToInt32(k == null ? 0 : k.GetValue(name)); } catch { return 0; } }
+            using (RegistryKey k = OpenKey(hive, RegistryView.Default, key)) { try { return Convert.ToInt32(k == null ? 0 : k.GetValue(name)); } catch { return 0; } }
         }
         public static bool RegKeyExists(RegistryHive hive, string key) {
-            using (RegistryKey k = Open(hive, RegistryView.Default, key)) { return k != null; }
+            using (RegistryKey k = OpenKey(hive, RegistryView.Default, key)) { return k != null; }
         }
 
         // ---- Steam ----
@@ -224,8 +224,8 @@ namespace MelnoLor {
             // pair of quotes gives null.
             if (cmd.StartsWith("\"")) { int e = cmd.IndexOf('"', 1); return e > 1 ? cmd.Substring(1, e - 1) : null; }
             // An unquoted command is cut just after the first ".exe".
-            int five = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            return five > 0 ? cmd.Substring(0, five + 4) : null;
+            int exeAt = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            return exeAt > 0 ? cmd.Substring(0, exeAt + 4) : null;
         }
 
         /// <summary>
