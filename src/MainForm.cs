@@ -226,7 +226,7 @@ namespace MelnoLor
             busy = false; pending = false;
             RunChecks();
             firstRunDone = true;
-            updateBtn.Visible = !Embedded && Sys.VersionLess("2.1.13", cfg.LatestCheckerVersion);
+            updateBtn.Visible = !Embedded && Sys.VersionLess(Config.AppVersion, cfg.LatestCheckerVersion);
             LayoutHeader();
 
             status = await Task.Run(() => ServerStatus.Fetch(cfg.StatusUrl));
@@ -328,7 +328,7 @@ namespace MelnoLor
 
                 using (var wc = new WebClient())
                 {
-                    wc.Headers[HttpRequestHeader.UserAgent] = "MelnoLor/2.1.13";
+                    wc.Headers[HttpRequestHeader.UserAgent] = "MelnoLor/" + Config.AppVersion;
                     wc.DownloadProgressChanged += delegate (object s, DownloadProgressChangedEventArgs e)
                     {
                         SetRow("cm", St.Checking, "Downloading Content Manager..." + " " + e.ProgressPercentage + "%");
@@ -486,8 +486,8 @@ namespace MelnoLor
             Glass.Dot(g, pill.X + S(15), pill.Y + bh / 2f, S(8), col);
             TextRenderer.DrawText(g, txt, fBadge, new Point(pill.X + S(26), pill.Y + (bh - ts.Height) / 2), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             if (!Embedded)
-                TextRenderer.DrawText(g, cfg.ServerName.ToUpperInvariant() + "  ·  v2.1.13", fBadge,
-                    new Point(pill.Right - TextRenderer.MeasureText(g, cfg.ServerName.ToUpperInvariant() + "  ·  v2.1.13", fBadge, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width, pill.Bottom + S(8)),
+                TextRenderer.DrawText(g, cfg.ServerName.ToUpperInvariant() + "  ·  v" + Config.AppVersion, fBadge,
+                    new Point(pill.Right - TextRenderer.MeasureText(g, cfg.ServerName.ToUpperInvariant() + "  ·  v" + Config.AppVersion, fBadge, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width, pill.Bottom + S(8)),
                     Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         }
 

@@ -132,7 +132,7 @@ namespace MelnoLor {
             string cached = State.Get("ac_path");
             if (IsAcDir(cached)) return cached;
             foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 }) {
-                string loc = RegStr(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 244210", "InstallLocation", view);
+                string loc = RegStr(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App " + Checks.AcAppId, "InstallLocation", view);
                 if (IsAcDir(loc)) return loc;
             }
             if (steamPath != null) {
