@@ -43,9 +43,8 @@ namespace MelnoLor
             buttons.Clear();
             foreach (var a in r.Actions)
             {
-                var act = a;
                 var b = new FlatButton(fBtn, k) { Text = a.Text, Primary = a.Primary };
-                b.Click += delegate { act.Run(); owner.AfterAction(); };
+                b.Click += delegate { a.Run(); owner.AfterAction(); };
                 buttons.Add(b);
                 Controls.Add(b);
             }

@@ -218,8 +218,7 @@ namespace MelnoLor
             busy = true;
             foreach (var r in rows) r.SetResult(new CheckResult(St.Checking, "CHECKING", "Looking...", new Act[0]));
 
-            var cfg0 = given ?? await Task.Run(() => Config.Load(false));
-            cfg = cfg0;
+            cfg = given ?? await Task.Run(() => Config.Load(false));
             if (ConfigLoaded != null) ConfigLoaded(cfg);
             defs = Checks.All(cfg);
             for (int i = 0; i < rows.Count; i++) rows[i].Def = defs[i];
@@ -243,19 +242,19 @@ namespace MelnoLor
             recheckBtn.Enabled = false;
             var results = await Task.Run(() =>
             {
-                var list2 = new List<CheckResult>();
+                var collected = new List<CheckResult>();
                 foreach (var d in defs)
                 {
-                    if (Checks.Demo) list2.Add(Checks.DemoResult(d.Key, cfg));
+                    if (Checks.Demo) collected.Add(Checks.DemoResult(d.Key, cfg));
                     else
                     {
                         CheckResult r;
                         try { r = d.Run(); }
                         catch (Exception ex) { r = new CheckResult(St.Warn, "ERROR", "Couldn't check this: " + ex.Message, new Act[0]); }
-                        list2.Add(r);
+                        collected.Add(r);
                     }
                 }
-                return list2;
+                return collected;
             });
             for (int i = 0; i < rows.Count; i++)
             {

@@ -61,13 +61,13 @@ namespace MelnoLor
         {
             while (!stop)
             {
-                var before = Now; var bk = Current?.Key;
+                var before = Now; var beforeKey = Current?.Key;
                 // A failure drops the pipe and forgets what was sent, so the next tick reconnects
                 // and resends.
                 lock (gate) { if (stop) break; try { Tick(); } catch { ipc?.Dispose(); lastSent = null; } }
                 // Fires only when the state or session key changed. Handler exceptions are
                 // swallowed so they cannot end the loop.
-                if (before != Now || bk != Current?.Key) { try { Changed?.Invoke(); } catch { } }
+                if (before != Now || beforeKey != Current?.Key) { try { Changed?.Invoke(); } catch { } }
                 for (int i = 0; i < 10 && !stop; i++) Thread.Sleep(500);          // ≤5s poll, stop-responsive
             }
         }

@@ -111,7 +111,7 @@ namespace MelnoLor {
             // The running session's user beats the MostRecent flag. ActiveUser is 0 when Steam
             // isn't running or no one is logged in.
             int active = RegInt(RegistryHive.CurrentUser, @"Software\Valve\Steam\ActiveProcess", "ActiveUser");
-            if (active > 0) id = (SteamId64Base + (uint)active).ToString();
+            if (active > 0) id = (SteamId64Base + active).ToString();
             else if (fallback != null) id = fallback;
             string n;
             // Persona is set only when the chosen ID appears in loginusers.vdf.
