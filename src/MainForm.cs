@@ -302,7 +302,7 @@ namespace MelnoLor
                 var missing = string.Join("\n", rows.Where(r => r.Def.Required && r.Result != null && r.Result.Status != St.Ok && r.Result.Status != St.Optional)
                     .Select(r => "  - " + r.Def.Title));
                 if (MessageBox.Show(this,
-                        "These still need sorting, so joining will probably fail:" + "\n\n" + missing + "\n\n" + "Try anyway?",
+                        "These still need sorting, so joining will probably fail:\n\n" + missing + "\n\nTry anyway?",
                         "WELSAVEX", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes)
                     return;
             }
@@ -330,7 +330,7 @@ namespace MelnoLor
                     wc.Headers[HttpRequestHeader.UserAgent] = "MelnoLor/" + Config.AppVersion;
                     wc.DownloadProgressChanged += delegate (object s, DownloadProgressChangedEventArgs e)
                     {
-                        SetRow("cm", St.Checking, "Downloading Content Manager..." + " " + e.ProgressPercentage + "%");
+                        SetRow("cm", St.Checking, "Downloading Content Manager... " + e.ProgressPercentage + "%");
                     };
                     await wc.DownloadFileTaskAsync(new Uri(cfg.CmZip), zip);
                 }
@@ -364,14 +364,14 @@ namespace MelnoLor
                 MakeShortcut(exe);
                 overrides.Remove("cm");
                 Sys.Run(exe, null);
-                MessageBox.Show(this, "Content Manager is installed and opening now (there's a shortcut on your desktop too)." + "\n\n"
+                MessageBox.Show(this, "Content Manager is installed and opening now (there's a shortcut on your desktop too).\n\n"
                     + "First time: point it at your Assetto Corsa folder when it asks. Then come back here.",
                     "WELSAVEX", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
                 overrides.Remove("cm");
-                MessageBox.Show(this, "Couldn't install Content Manager automatically:" + "\n" + ex.Message + "\n\n" + "Use Download instead: unzip it into a folder like Documents\\Content Manager and run it.",
+                MessageBox.Show(this, "Couldn't install Content Manager automatically:\n" + ex.Message + "\n\nUse Download instead: unzip it into a folder like Documents\\Content Manager and run it.",
                     "WELSAVEX", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
@@ -476,7 +476,7 @@ namespace MelnoLor
             else
             {
                 col = Theme.Ok;
-                txt = "SERVER ONLINE" + (status.Players >= 0 ? "  ·  " + status.Players + (status.Slots > 0 ? "/" + status.Slots : "") + " " + "DRIVING" : "");
+                txt = "SERVER ONLINE" + (status.Players >= 0 ? "  ·  " + status.Players + (status.Slots > 0 ? "/" + status.Slots : "") + " DRIVING" : "");
             }
             var ts = TextRenderer.MeasureText(g, txt, fBadge, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             int bw = ts.Width + S(34), bh = S(28);
